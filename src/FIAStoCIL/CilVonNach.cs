@@ -1316,14 +1316,11 @@ namespace FIAStoCIL
             // The buffer holds 512 characters. The names passed in are at most 35 characters long.
             byte[] ergebnis = new byte[512];
             Boolean kenn = false;
-            char bcc = '\0';
             int myLength = inString.Length;
             int ii = 0;
             int j = 0;
 
-            // The loop stops one character short of the end, so the last input character is never
-            // copied. The string is rebuilt from the first myLength - 1 bytes.
-            while (ii < (inString.Length - 1))
+            while (ii < inString.Length)
             {
                 toBearbeiten = inString[ii];
                 if (toBearbeiten > 127)
@@ -1365,14 +1362,7 @@ namespace FIAStoCIL
             }
             if (kenn == true)
             {
-                inString = ASCIIEncoding.Default.GetString(ergebnis, 0, myLength - 1);
-                // An XOR check character over every character from index 1 onward is appended to
-                // the rebuilt string.
-                for (int i = 1; i < inString.Length; i++)
-                {
-                    bcc ^= inString[i];
-                }
-                inString += bcc;
+                inString = ASCIIEncoding.Default.GetString(ergebnis, 0, myLength);
             }
         }
 

@@ -671,11 +671,9 @@ public class Fias {
                     //beenden
                     Meldung(this, MeldungsTye.LINK, " < " + indata);
                     // Clearing these makes getAppliInfo show no partner after the link ends.
-                    // AppliName is cleared too, so a later LC sends an empty A1.
                     AppliInf.IF = "";
                     AppliInf.Vers = "";
                     AppliInf.RT = "";
-                    AppliName = "";
                     LinkLebt = false;
                     Meldung(this, MeldungsTye.MELDUNG, " Link von Telanlage beendet");
                     return;

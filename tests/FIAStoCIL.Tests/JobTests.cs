@@ -54,6 +54,14 @@ public class HotelZurAnlageTests : IClassFixture<Verbunden>
     }
 
     [Fact]
+    public void UmlautImNamenWirdErsetztOhneBuchstabenZuVerlieren()
+    {
+        p.AnsHotel(Programm.Satz("61", 302, "Jäger Anna"));
+        Assert.Equal("Jager Anna", p.VomHotel().Substring(24, 35).TrimEnd());
+        Assert.Contains("|GNJager Anna|", p.Frame("GI|", "|RN302|"));
+    }
+
+    [Fact]
     public void ZuKurzerSatzGibtKeinEcho()
     {
         p.AnsHotel("61 zu kurz");

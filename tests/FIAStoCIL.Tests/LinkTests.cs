@@ -17,6 +17,19 @@ public class LinkTests
     }
 
     [Fact]
+    public void NachLeGibtLaWiederLcMitProgrammname()
+    {
+        using (Programm p = new Programm())
+        {
+            p.Verbinde();
+            p.Sende("LE|DA261214|TI183000|");
+            p.Sende("LA|DA261214|TI183100|");
+            Assert.StartsWith("LC|A0|A1FIAStoCIL|A2", p.Frame("LC|"));
+            Assert.Equal("", p.Form.fias.getAppliInfo().IF);
+        }
+    }
+
+    [Fact]
     public void SchliessenSendetLeUndBeendetDenLink()
     {
         using (Programm p = new Programm())
