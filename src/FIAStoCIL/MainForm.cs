@@ -20,6 +20,7 @@ namespace FIAStoCIL
         private List<string> Befehlsliste = new List<string>();
         internal Fias.Fias fias;
         internal CilVonNach cil;
+        private Mitel mitel;
         // Das Hotel (PMS) kommt ueber einen COM-nach-TCP-Umsetzer, eine Zeile je Satz.
         private TcpListener hotelServer;
         private TcpClient hotel;
@@ -54,6 +55,10 @@ namespace FIAStoCIL
                     Meldung(Conf.FIAS_ADRESS + " keine Verbindung.");
                 }
             }
+            else if (Conf.Kunde.ToUpper() != "API")
+            {
+                mitel = new Mitel(Conf.FIAS_ADRESS, Conf.FIAS_PORT);
+            }
 
             hotelServer = new TcpListener(IPAddress.Any, Conf.HotelPort);
             hotelServer.Start();
@@ -74,6 +79,7 @@ namespace FIAStoCIL
                     Thread.Sleep(100);
                 }
             }
+            if (mitel != null) mitel.Stop();
             hotelLaeuft = false;
             if (hotelServer != null) hotelServer.Stop();
             if (hotel != null) hotel.Close();
