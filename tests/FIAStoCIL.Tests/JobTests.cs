@@ -1,3 +1,6 @@
+using System;
+using System.Net.Sockets;
+using FIAStoCIL;
 using Xunit;
 
 public class Verbunden : Programm
@@ -62,20 +65,37 @@ public class HotelZurAnlageTests : IClassFixture<Verbunden>
     }
 
     [Fact]
-    public void ZuKurzerSatzGibtKeinEcho()
+    public void ZuKurzerSatzUnd69GebenKeinEcho()
     {
         p.AnsHotel("61 zu kurz");
+        p.AnsHotel(Programm.Satz("69", 303));
         p.AnsHotel(Programm.Satz("71", 303));
         Assert.StartsWith("51 ", p.VomHotel());
     }
 
-    [Fact]
-    public void WeckantwortGibt41()
+    [Theory]
+    [InlineData("WA|RN102|TI063000|ASOK|", "41", " 102  ", " 0630 0 ")]
+    [InlineData("WA|RN102|TI063000|ASNR|", "41", " 102  ", " 0630 2 ")]
+    [InlineData("WR|RN102|TI070000|", "40", " 102  ", " 0700 0 ")]
+    [InlineData("WC|RN102|TI070000|", "42", " 102  ", " 0700 ")]
+    public void WeckantwortGibtCilSatz(string satz, string echo, string zimmer, string ende)
     {
-        p.Sende("WA|RN102|TI063000|ASOK|");
+        p.Sende(satz);
         string zeile = p.VomHotel();
-        Assert.StartsWith("41 ", zeile);
-        Assert.EndsWith(" 0630 0 ", zeile);
+        Assert.StartsWith(echo + " ", zeile);
+        Assert.Contains(zimmer, zeile);
+        Assert.EndsWith(ende, zeile);
+    }
+
+    [Fact]
+    public void DrUndUnbekannteSaetzeNurInsLog()
+    {
+        p.Sende("DR|DA261214|TI183000|");
+        p.Sende("XX|RN102|");
+        p.Sende("WA|RN105|TI063000|ASOK|");
+        Assert.StartsWith("41 ", p.VomHotel());
+        Assert.True(p.ImLog("DR|DA261214|TI183000| DR"));
+        Assert.True(p.ImLog("XX|RN102| ERROR 3"));
     }
 
     [Fact]
@@ -96,9 +116,18 @@ public class HotelZurAnlageTests : IClassFixture<Verbunden>
         p.Sende("PS|RN101|DA261214|TI183500|DD0891234567|DU000130|TA250|P#17|");
         string zeile = p.VomHotel();
         Assert.StartsWith("00 ", zeile);
-        Assert.Contains(" 101  00130 ", zeile);
+        Assert.Contains(" 101  00130 0021 ", zeile);
         Assert.Contains(2.5.ToString("0.00") + " E 701", zeile);
         Assert.Contains("|RN101|ASOK|P#17|", p.Frame("PA|", "|P#17|"));
+    }
+
+    [Fact]
+    public void GebuehrAusImpulsen()
+    {
+        p.Sende("PS|RN105|DA261214|TI183700|DD0891234567|DU000130|MP5|P#19|");
+        string zeile = p.VomHotel();
+        Assert.Contains(" 105  00130 0005 ", zeile);
+        Assert.Contains(0.6.ToString("0.00") + " E 701", zeile);
     }
 
     [Fact]
@@ -122,7 +151,7 @@ public class OhneAnlageTests
         {
             p.Verbinde();
             p.HotelVerbinden();
-            p.Anlage.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+            p.Anlage.LingerState = new LingerOption(true, 0);
             p.Anlage.Close();
             p.AnsHotel(Programm.Satz("63", 110));
             Assert.StartsWith("31 ", p.VomHotel());
@@ -131,8 +160,32 @@ public class OhneAnlageTests
             Assert.StartsWith("32 ", p.VomHotel());
             Assert.True(p.ImLog("Verbindung zur TelAnlage ist unterbrochen"));
             // The exchange comes back and gets what was queued before the drop.
-            p.Anlage = new System.Net.Sockets.TcpClient("127.0.0.1", p.Conf.FIAS_PORT);
+            p.Anlage = new TcpClient("127.0.0.1", p.Conf.FIAS_PORT);
             Assert.Contains("|MLY|", p.Frame("RE|", "|RN110|"));
+        }
+    }
+}
+
+public class GebuehrenLayoutTests
+{
+    [Theory]
+    [InlineData("CIL1", "1", "00 002 261214 1835 101  00130 0021           0891234567 a")]
+    [InlineData("CIL3", "1", "00 002 261214 1835 101  00130 0021 0    0891234567               a                                    BETRAG E 701")]
+    [InlineData("CIL2", "0", "$0 0002 0002 a    101  26:12:14 18:35      BETRAG 0891234567           00:01:30")]
+    public void GebuehrNachCilTypOderDollarLayout(string cil, string vcom, string erwartet)
+    {
+        Action<Konfiguration> anpassen = c =>
+        {
+            c.CilTyp = (CilVonNach.CilType)Enum.Parse(typeof(CilVonNach.CilType), cil);
+            c.VirtualCOM = true;
+            c.VComNr = vcom;
+        };
+        using (Programm p = new Programm(anpassen: anpassen))
+        {
+            p.Verbinde();
+            p.HotelVerbinden();
+            p.Sende("PS|RN101|DA261214|TI183500|DD0891234567|DU000130|TA250|P#17|");
+            Assert.Equal(erwartet.Replace("BETRAG", 2.5.ToString("0.00")), p.VomHotel().TrimEnd());
         }
     }
 }

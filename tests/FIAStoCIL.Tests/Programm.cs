@@ -19,7 +19,7 @@ using Xunit;
 public class Programm : IDisposable
 {
     public const string Befehle = "LR|RIGI|FLRNGNGAGDGLDATI|,LR|RIGO|FLRNDATI|,LR|RIGC|FLRNGAGDDATI|,LR|RIRE|FLRNMLRSDATI|,"
-        + "LR|RIWR|FLRNDATI|,LR|RIWC|FLRNDATI|,LR|RIPS|FLRNDATIDDDUTAP#|,LR|RIPA|FLRNDATIASP#|,LR|RILC|FLA0A1A2|";
+        + "LR|RIWR|FLRNDATI|,LR|RIWC|FLRNDATI|,LR|RIPS|FLRNDATIDDDUTAMPP#|,LR|RIPA|FLRNDATIASP#|,LR|RILC|FLA0A1A2|";
     public static readonly Encoding Ansi = Encoding.GetEncoding(1252);
     public Konfiguration Conf;
     public MainForm Form;
@@ -28,15 +28,18 @@ public class Programm : IDisposable
     private byte[] anlagePuffer = new byte[0];
     private StreamReader hotelLeser;
 
-    public Programm(string telanl = "AS400", string kunde = "Hotel", string passwort = "fias", int anlagePort = 0)
+    public Programm(string telanl = "AS400", string kunde = "Hotel", string passwort = "fias", int anlagePort = 0,
+        Action<Konfiguration> anpassen = null)
     {
         Conf = new Konfiguration
         {
             telanl = (Fias.Fias.TELANL)Enum.Parse(typeof(Fias.Fias.TELANL), telanl), EigeneAdresse = "127.0.0.1",
             FIAS_ADRESS = "localhost", FIAS_PORT = anlagePort == 0 ? FreierPort() : anlagePort, Kunde = kunde,
             Login = "fias", Passwort = passwort, HotelPort = FreierPort(), CilTyp = CilVonNach.CilType.CIL2,
-            VComNr = "1", TA_Geteilt = 100, KostenPerPulse = 0.12, TarifDatei = "TestTarife.csv"
+            VComNr = "1", TA_Geteilt = 100, AuchEinheiten = true, AuchKosten = true, KostenPerPulse = 0.12,
+            TarifDatei = "TestTarife.csv"
         };
+        if (anpassen != null) anpassen(Conf);
         string ordner = AppDomain.CurrentDomain.BaseDirectory;
         File.WriteAllLines(Path.Combine(ordner, Conf.TarifDatei), new[] { "0;0.09;Inland", "01;0.19;Mobil" });
         using (StreamWriter schreiber = new StreamWriter(Path.Combine(ordner, "FIAStoCIL.xml")))
