@@ -58,6 +58,6 @@ namespace FIAStoCIL
 
         internal System.Windows.Forms.ListBox lbLog;
         private System.Windows.Forms.StatusStrip statusStrip1;
-        internal System.Windows.Forms.ToolStripStatusLabel lblStatus;
+        private System.Windows.Forms.ToolStripStatusLabel lblStatus;
     }
 }

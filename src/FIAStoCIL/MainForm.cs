@@ -165,26 +165,25 @@ namespace FIAStoCIL
         /// </summary>
         public static void Meldung(string text)
         {
-            MainForm form = instanz;
-            if (form == null || form.IsDisposed || !form.IsHandleCreated) return;
-            try
+            Zeige(delegate
             {
-                form.BeginInvoke((MethodInvoker)delegate
-                {
-                    form.lbLog.Items.Add(DateTime.Now.ToString("HH:mm:ss ") + text);
-                    form.lbLog.TopIndex = form.lbLog.Items.Count - 1;
-                });
-            }
-            catch (InvalidOperationException) { }
+                instanz.lbLog.Items.Add(DateTime.Now.ToString("HH:mm:ss ") + text);
+                instanz.lbLog.TopIndex = instanz.lbLog.Items.Count - 1;
+            });
         }
 
         private static void Status(string text)
+        {
+            Zeige(delegate { instanz.lblStatus.Text = text; });
+        }
+
+        private static void Zeige(MethodInvoker was)
         {
             MainForm form = instanz;
             if (form == null || form.IsDisposed || !form.IsHandleCreated) return;
             try
             {
-                form.BeginInvoke((MethodInvoker)delegate { form.lblStatus.Text = text; });
+                form.BeginInvoke(was);
             }
             catch (InvalidOperationException) { }
         }

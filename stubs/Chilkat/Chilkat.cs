@@ -6,7 +6,7 @@ namespace Chilkat
 {
     public class Cert
     {
-        public string Sha1Thumbprint { get; set; }
+        public string Sha1Thumbprint { get; }
     }
 
     public class Socket
