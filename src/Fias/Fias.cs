@@ -32,10 +32,7 @@ public class Fias {
         private string AppliCopyr;
 
         private AppliInfo AppliInf;
-        /// <summary>
-        /// This flag is static, so it is shared by every Fias instance.
-        /// </summary>
-        static bool stoping; //zum stoppen des Links
+        bool stoping; //zum stoppen des Links
         public bool LinkLebt;
         private string Kunde;
         private string Login;
@@ -147,7 +144,7 @@ public class Fias {
                         DateTime t = DateTime.Now;
                         if (IsConnectet)
                         {
-                            sendCommand("LE|DA" + t.ToString("ddMMyy") + "|TI" + t.ToString("HHmm") + "|");
+                            sendCommand("LE|DA" + t.ToString("yyMMdd") + "|TI" + t.ToString("HHmmss") + "|");
                         }
                         Meldung(this, MeldungsTye.MELDUNG, "TCP Server gestopt.");
                         stoping = true;
@@ -206,11 +203,12 @@ public class Fias {
                     }
                     cert = socket.GetSslServerCert();
                     if (Meldung != null) Meldung(this, MeldungsTye.MELDUNG, sslServerHost.ToString() + " connectet.");
-                    // The SHA-1 thumbprint must match fp exactly as a string. On a mismatch,
-                    // Connect returns false and no LS record is queued.
+                    // The SHA-1 thumbprint must match fp exactly as a string. On a mismatch, the
+                    // socket is closed again, Connect returns false and no LS record is queued.
                     if (getCert().Sha1Thumbprint != fp)
                     {
                         if (Meldung != null) Meldung(this, MeldungsTye.MELDUNG, sslServerHost.ToString() + " FingerPrint ist falsch.");
+                        Disconnect();
                         return false;
                     }
                     if (Meldung != null) Meldung(this, MeldungsTye.MELDUNG, sslServerHost.ToString() + " FingerPrint ist OK.");
@@ -221,7 +219,7 @@ public class Fias {
                     // LS goes into LinkSendeliste, which is always sent before Sendeliste. So the
                     // link start leaves before any queued command. The password is masked only in
                     // the log, when the record is sent.
-                    LinkSendeliste.Add("LS|DA" + DateTime.Now.ToString("yyMMdd") + "|TI" + DateTime.Now.ToString("HHmmss") + "|ST" + Kunde + "|LI" + Login + "|PW" + Passwort + "|");
+                    lock (LinkSendeliste) LinkSendeliste.Add("LS|DA" + DateTime.Now.ToString("yyMMdd") + "|TI" + DateTime.Now.ToString("HHmmss") + "|ST" + Kunde + "|LI" + Login + "|PW" + Passwort + "|");
                     Meldung(this, MeldungsTye.STATUS, "Verbindung hergestellt");
                     return ssl_ok;
                 }
@@ -242,6 +240,7 @@ public class Fias {
                 {
                     string respString = "";
                     string Eingabe = "";
+                    string Rest = "";   // ein Satz ohne ETX wartet auf den naechsten Empfang
                     laeuft = true;
                     while (laeuft)
                     {
@@ -263,6 +262,8 @@ public class Fias {
                                     respString = socket.ReceiveString();
                                     if (respString != null)
                                     {
+                                        respString = Rest + respString;
+                                        Rest = "";
                                         int offset = 0;
                                         while (offset < respString.Length)
                                         {
@@ -270,14 +271,15 @@ public class Fias {
                                             {
                                                 // IndexOf returns -1 when nothing is found, so
                                                 // adding offset gives offset-1. The p2 < offset test
-                                                // therefore means no ETX remains after offset.
+                                                // therefore means no ETX remains after offset; a
+                                                // record begun with STX is kept for the next receive.
                                                 int p = respString.Substring(offset).IndexOf("\x02") + offset;
                                                 int p2 = respString.Substring(offset).IndexOf("\x03") + offset;
-                                                if (p2 < offset) break;
+                                                if (p2 < offset) { if (p >= offset) Rest = respString.Substring(p); break; }
                                                 // The text between STX and ETX is taken only when an
                                                 // STX comes before the ETX. Parsing then continues
                                                 // after that ETX.
-                                                if (p > -1 && p2 > p) Eingabe = respString.Substring(p + 1, (p2 - (p + 1)));
+                                                Eingabe = (p >= offset && p2 > p) ? respString.Substring(p + 1, (p2 - (p + 1))) : "";
 
                                                 offset = p2 + 1;
                                                 if (Eingabe != "" && ComandReceived != null)
@@ -307,7 +309,7 @@ public class Fias {
                                             int pw = logtext.IndexOf("|PW");
                                             if (pw > -1) logtext = logtext.Substring(0, pw) + "|PW***|";
                                             Meldung(this, MeldungsTye.LINK, " > " + logtext);
-                                            LinkSendeliste.RemoveAt(0);
+                                            lock (LinkSendeliste) LinkSendeliste.RemoveAt(0);
                                         }
                                     }
                                     else
@@ -317,7 +319,7 @@ public class Fias {
                                         if (socket.SendBytes(this_byte))
                                         {
                                             Meldung(this, MeldungsTye.AUFTRAG, Sendeliste[0].ToString());
-                                            Sendeliste.RemoveAt(0);
+                                            lock (Sendeliste) Sendeliste.RemoveAt(0);
                                         }
                                     }
                                     // Any send resets the keep-alive counter.
@@ -402,7 +404,7 @@ public class Fias {
                                     // client gets an LS record as its first outgoing record.
                                     IsConnectet = true;
                                     DateTime t = DateTime.Now;
-                                    LinkSendeliste.Add("LS|DA" + t.ToString("ddMMyy") + "|TI" + t.ToString("HHmmss") + "|");
+                                    LinkSendeliste.Add("LS|DA" + t.ToString("yyMMdd") + "|TI" + t.ToString("HHmmss") + "|");
                                     if (Meldung != null) Meldung(this, MeldungsTye.MELDUNG, client.Client.RemoteEndPoint.ToString() + " OK");
                                     stream = client.GetStream();
                                 }
@@ -480,7 +482,7 @@ public class Fias {
                                             else
                                             {
                                                 if (Meldung != null) Meldung(this, MeldungsTye.AUFTRAG, Sendeliste[0]);
-                                                Sendeliste.RemoveAt(0);
+                                                lock (Sendeliste) Sendeliste.RemoveAt(0);
                                             }
                                             timer = 0;
                                         }
@@ -518,7 +520,7 @@ public class Fias {
                                     if (timer > 35000) //nach 5 Min.
                                     {
                                         timer = 0;
-                                        LinkSendeliste.Add("LA|DA" + DateTime.Now.ToString("ddMMyy") + "|TI" + DateTime.Now.ToString("HHmmss") + "|");
+                                        LinkSendeliste.Add("LA|DA" + DateTime.Now.ToString("yyMMdd") + "|TI" + DateTime.Now.ToString("HHmmss") + "|");
                                         Meldung(this, MeldungsTye.MELDUNG, "kein Link Alive seit mehr als 5 Minuten empfangen");
                                     }
                                 }
@@ -548,9 +550,10 @@ public class Fias {
 
         public bool sendCommand(string was) {
             // Commands are only queued here, and the worker thread sends them in order. This
-            // throws when no connection is up, so callers must handle the exception.
+            // throws when no connection is up, so callers must handle the exception. The list is
+            // locked, because the worker thread removes what it has sent.
             if (!IsConnectet) throw new Exception(@" Verbindung zur TelAnlage ist unterbrochen .!");
-            Sendeliste.Add(was);
+            lock (Sendeliste) Sendeliste.Add(was);
             return true;
         }
         private bool PrPara(string Rec, string Para)
