@@ -231,9 +231,9 @@ namespace FIAStoCIL
                                                 try
                                                 {
                                                     // A missing DA gives "" here without throwing, so
-                                                    // datum stays "". That makes datum.Substring in the
-                                                    // "$" layout throw.
+                                                    // today's date is taken for it as well.
                                                     datum = getParameter(part, "DA");
+                                                    if (datum == "") datum = myDatetime.ToString("yyMMdd");
                                                 }
                                                 catch
                                                 {
@@ -620,7 +620,7 @@ namespace FIAStoCIL
 
 
             // Any exception in the parsing below, such as a record too short for a Substring or a
-            // non-numeric room, gives "" through the outer catch.
+            // non-numeric room, is reported and gives "" through the outer catch.
             if (vomHotel.Length > 0)
             {
                 pmsvar = vomHotel;
@@ -1270,7 +1270,11 @@ namespace FIAStoCIL
                         }
                     }
                 }
-                catch { return ""; }
+                catch (Exception ex)
+                {
+                    if (Meldung != null) Meldung(this, MeldungsTye.MELDUNG, ex.Message);
+                    return "";
+                }
             }
             return "";
 

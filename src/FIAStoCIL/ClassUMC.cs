@@ -67,8 +67,8 @@ namespace FIAStoCIL
         }
         /// <summary>
         /// Logs in anew on every call; no cookie is kept between calls. Returns the call records as
-        /// raw comma-separated lines, with the header line and the trailing piece removed. Returns
-        /// an empty list if login fails.
+        /// raw comma-separated lines, with the header line and an empty trailing piece removed.
+        /// Returns an empty list if login fails.
         /// </summary>
         static public List<String> getCDR(string providerurl, string in_username, string in_passwort, DateTime startdatum)
         {
@@ -103,10 +103,10 @@ namespace FIAStoCIL
 
             if (ret.Count > 0) ret.RemoveAt(0);                 //Erste Zeile keine CDR, sondern Feldname
             // A reply ending in '\n' leaves an empty last element. Example: "h\na\nb\n" splits to
-            // [h, a, b, ""]. After both removals this gives [a, b]. With a single-line reply, such
-            // as a "FAILED - ..." text, the first removal already empties the list, so this check
-            // leaves it at zero.
-            if (ret.Count > 1) ret.RemoveAt(ret.Count - 1);     //letzte Zeile auch keine CDR...
+            // [h, a, b, ""]. After both removals this gives [a, b], and "h\n" gives []. With a
+            // single-line reply, such as a "FAILED - ..." text, the first removal already empties
+            // the list.
+            if (ret.Count > 0 && ret[ret.Count - 1] == "") ret.RemoveAt(ret.Count - 1);     //letzte Zeile auch keine CDR...
 
             return ret;
         }
@@ -384,9 +384,9 @@ namespace FIAStoCIL
             return dt.AddMonths(-months);
         }
         /// <summary>
-        /// Sends jsonstring as the body of a POST to requrl. On a non-success status it returns
-        /// "FAILED - " followed by the body instead of the bare body. Every caller therefore
-        /// receives a string, and "" means an empty reply body.
+        /// Sends jsonstring as the body of a POST to requrl. On a non-success status, or when the
+        /// connection fails, it returns "FAILED - " followed by the body instead of the bare body.
+        /// Every caller therefore receives a string, and "" means an empty reply body.
         /// </summary>
         private static string APIPostCRest(string requrl, String jsonstring)
         {
@@ -396,7 +396,7 @@ namespace FIAStoCIL
             // -1 sets no client-side time limit, so a call waits until the exchange answers or the
             // connection drops.
             client.Timeout = -1;
-            client.ThrowOnAnyError = true;
+            client.ThrowOnAnyError = false;
             var request = new RestRequest(Method.POST);
             request.AddHeader("Content-type", "application/json");
             request.AddParameter("application/json", jsonstring, ParameterType.RequestBody);

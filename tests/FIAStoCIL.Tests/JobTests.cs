@@ -172,7 +172,10 @@ public class GebuehrenLayoutTests
     [InlineData("CIL1", "1", "00 002 261214 1835 101  00130 0021           0891234567 a")]
     [InlineData("CIL3", "1", "00 002 261214 1835 101  00130 0021 0    0891234567               a                                    BETRAG E 701")]
     [InlineData("CIL2", "0", "$0 0002 0002 a    101  26:12:14 18:35      BETRAG 0891234567           00:01:30")]
-    public void GebuehrNachCilTypOderDollarLayout(string cil, string vcom, string erwartet)
+    [InlineData("CIL2", "0", "$0 0002 0002 a    101  HEUTE 18:35      BETRAG 0891234567           00:01:30",
+        "PS|RN101|TI183500|DD0891234567|DU000130|TA250|P#17|")]
+    public void GebuehrNachCilTypOderDollarLayout(string cil, string vcom, string erwartet,
+        string satz = "PS|RN101|DA261214|TI183500|DD0891234567|DU000130|TA250|P#17|")
     {
         Action<Konfiguration> anpassen = c =>
         {
@@ -184,8 +187,9 @@ public class GebuehrenLayoutTests
         {
             p.Verbinde();
             p.HotelVerbinden();
-            p.Sende("PS|RN101|DA261214|TI183500|DD0891234567|DU000130|TA250|P#17|");
-            Assert.Equal(erwartet.Replace("BETRAG", 2.5.ToString("0.00")), p.VomHotel().TrimEnd());
+            p.Sende(satz);
+            Assert.Equal(erwartet.Replace("BETRAG", 2.5.ToString("0.00")).Replace("HEUTE", DateTime.Now.ToString("yy:MM:dd")),
+                p.VomHotel().TrimEnd());
         }
     }
 }

@@ -69,14 +69,16 @@ public class Ucm62xxTests : IClassFixture<UcmApi>
         }
     }
 
-    [Fact]
-    public void FalschesPasswortGibtLoginnError()
+    [Theory]
+    [InlineData("falsch", "localhost")]
+    [InlineData("fias", "127.0.0.2")]   // no exchange listens there
+    public void FalschesPasswortOderKeineAnlageGibtLoginnError(string passwort, string adresse)
     {
-        using (Programm p = new Programm("UCM62XX", "API", passwort: "falsch"))
+        using (Programm p = new Programm("UCM62XX", "API", passwort, anpassen: c => c.FIAS_ADRESS = adresse))
         {
             p.HotelVerbinden();
             p.AnsHotel(Programm.Satz("61", 122, "Gast"));
-            p.VomHotel();
+            Assert.StartsWith("10 ", p.VomHotel());
             Assert.True(p.ImLog("CheckIn Nst 122 (Gast) Loginn ERROR"));
         }
     }
@@ -86,5 +88,6 @@ public class Ucm62xxTests : IClassFixture<UcmApi>
     {
         List<string> saetze = ClassUMC.getCDR(Url, "fias", "fias", new DateTime(2026, 12, 1));
         Assert.Equal(UcmApi.Cdr, saetze);
+        Assert.Empty(ClassUMC.getCDR(Url, "fias", "fias", new DateTime(2027, 1, 1)));
     }
 }
