@@ -679,12 +679,12 @@ namespace FIAStoCIL
                                     {
                                         myclass = 0;
                                     }
-                                    // max keeps only the low digits that fit the field width.
+                                    // kuerzen keeps only the low digits that fit the field width.
                                     // Example: language 1234 is printed as 234, and credit 12 as
                                     // 2.
                                     fwdText = String.Format(name.PadRight(35, ' ') + " " + myIndat + " " +
                                         myOutdat + " {0,3:000} {1,1:0} ",
-                                        max(1000, mylanguage), max(10, myCredit));
+                                        kuerzen(1000, mylanguage), kuerzen(10, myCredit));
                                     // Head builds the first 24 columns, and the guest part starts
                                     // right after them.
                                     fiasText = Head(20, myroom).PadRight(24) + fwdText;
@@ -737,7 +737,7 @@ namespace FIAStoCIL
                                         myclass = 0;
                                     }
                                     fwdText = String.Format(name.PadRight(35, ' ') + " " + myIndat + " " +
-                                        myOutdat + " {0,3:000} {1,1:0} ", max(100, mylanguage), max(10, myCredit));
+                                        myOutdat + " {0,3:000} {1,1:0} ", kuerzen(100, mylanguage), kuerzen(10, myCredit));
                                     fiasText = Head(10, myroom).PadRight(24) + fwdText;
                                     SetNst(true, System.Convert.ToInt32(tmp), name, myIndat, myOutdat, "", 0, 1, myCredit, 1, 0, myclass, mylanguage);
 
@@ -912,16 +912,16 @@ namespace FIAStoCIL
                                         fwdText = String.Format(myDatensatz.Name.PadRight(35, ' ') + " " +
                                             myDatensatz.InDat + " " + myDatensatz.OutDat + " {0,3:000} {1,1:0}" +
                                             "   {2,-4} " + myDatensatz.W_Zeit + " {3,1:0} {4,1:0} ",
-                                            max(1000, myDatensatz.Sprache), max(10, myDatensatz.Credit), max(10000, myDatensatz.R_Stat),
-                                            max(10, myDatensatz.W_Stat), max(10, myDatensatz.A_ber));
+                                            kuerzen(1000, myDatensatz.Sprache), kuerzen(10, myDatensatz.Credit), kuerzen(10000, myDatensatz.R_Stat),
+                                            kuerzen(10, myDatensatz.W_Stat), kuerzen(10, myDatensatz.A_ber));
                                     }
                                     else
                                     {
                                         fwdText = String.Format(myDatensatz.Name.PadRight(35, ' ') + " " +
                                             myDatensatz.InDat + " " + myDatensatz.OutDat + " {0,3:000} {1,-3}" +
                                             " {2,-4} " + myDatensatz.W_Zeit + " {3,1:0} {4,1:0} {5,1:0}" + "1 ",
-                                            max(1000, myDatensatz.Sprache), max(100, myDatensatz.Credit), max(10000, myDatensatz.R_Stat),
-                                            max(10, myDatensatz.W_Stat), max(10, myDatensatz.A_ber), max(10, myDatensatz.ZiZiwahl));
+                                            kuerzen(1000, myDatensatz.Sprache), kuerzen(100, myDatensatz.Credit), kuerzen(10000, myDatensatz.R_Stat),
+                                            kuerzen(10, myDatensatz.W_Stat), kuerzen(10, myDatensatz.A_ber), kuerzen(10, myDatensatz.ZiZiwahl));
                                     }
                                     fiasText = Head(52, myDatensatz.Nst).PadRight(24) + fwdText;
                                     return fiasText;
@@ -996,7 +996,7 @@ namespace FIAStoCIL
                                     }
                                     fwdText = String.Format(name.PadRight(35, ' ') + " " + myIndat + " " +
                                         myOutdat + " {0,3:000} {1,1:0} ",
-                                        max(1000, mylanguage), max(10, myCredit));
+                                        kuerzen(1000, mylanguage), kuerzen(10, myCredit));
                                     fiasText = Head(20, myroom).PadRight(24) + fwdText;
                                     return fiasText;
                                 }
@@ -1057,7 +1057,7 @@ namespace FIAStoCIL
                                         myclass = 0;
                                     }
                                     fwdText = String.Format(name.PadRight(35, ' ') + " " + myIndat + " " +
-                                        myOutdat + " {0,3:000} {1,1:0} ", max(100, mylanguage), max(10, myCredit));
+                                        myOutdat + " {0,3:000} {1,1:0} ", kuerzen(100, mylanguage), kuerzen(10, myCredit));
                                     fiasText = Head(10, myroom).PadRight(24) + fwdText;
                                     return fiasText;
                                 }
@@ -1291,10 +1291,10 @@ namespace FIAStoCIL
             mis = new DateTime();
             mis = System.DateTime.Now;
 
-            // max keeps the running number under 1000 and the room under 10000, so neither field
+            // kuerzen keeps the running number under 1000 and the room under 10000, so neither field
             // can grow wider than its column.
             string tmp = String.Format("{0,2:00} {1,3:000} {2,11:yyMMdd HHmm} {3,-4} ",
-                                                Auftrag, max(1000, LfNr), mis, max(10000, Nst));
+                                                Auftrag, kuerzen(1000, LfNr), mis, kuerzen(10000, Nst));
 
             LfNr++;
             LfNr %= 999;
@@ -1302,10 +1302,10 @@ namespace FIAStoCIL
         }
 
         /// <summary>
-        /// Returns the remainder, not a maximum. The value is cut to the digits below maxwert so it
-        /// fits a fixed column. Example: max(100, 1234) = 34.
+        /// Returns the remainder: the value is cut to the digits below maxwert so it fits a fixed
+        /// column. Example: kuerzen(100, 1234) = 34.
         /// </summary>
-        private int max(int maxwert, int wert)
+        private int kuerzen(int maxwert, int wert)
         {
             return wert % maxwert;
         }
