@@ -2058,10 +2058,10 @@ namespace FIAStoCIL
         public TlnDat getNst(string inNst)
         {
             int i = 0;
-            TlnDat retourString = new TlnDat { };
+            TlnDat datensatz = new TlnDat { };
             try
             {
-                retourString.Nst = 0;
+                datensatz.Nst = 0;
                 int iNST = Convert.ToInt16(inNst);
                 for (; i < Nstn.Count; i++)
                 {
@@ -2069,32 +2069,32 @@ namespace FIAStoCIL
                     {
                         try
                         {
-                            retourString = Nstn[i];
+                            datensatz = Nstn[i];
                         }
                         catch { }
-                        return retourString;
+                        return datensatz;
                     }
                 }
 
-                retourString.Nst = iNST;
-                retourString.Name = "Zimmer";
-                retourString.W_Stat = 0;
-                retourString.R_Stat = 0;
-                retourString.Sprache = 6;
-                retourString.A_ber = 0;
-                retourString.Credit = 10;
-                retourString.ZiZiwahl = 1;
-                retourString.R_Stat = 0;
-                retourString.G_Stat = 0;
-                retourString.OutDat = "      ";
-                retourString.InDat = "      ";
-                retourString.W_Zeit = "    ";
-                return retourString;
+                datensatz.Nst = iNST;
+                datensatz.Name = "Zimmer";
+                datensatz.W_Stat = 0;
+                datensatz.R_Stat = 0;
+                datensatz.Sprache = 6;
+                datensatz.A_ber = 0;
+                datensatz.Credit = 10;
+                datensatz.ZiZiwahl = 1;
+                datensatz.R_Stat = 0;
+                datensatz.G_Stat = 0;
+                datensatz.OutDat = "      ";
+                datensatz.InDat = "      ";
+                datensatz.W_Zeit = "    ";
+                return datensatz;
             }
             catch (Exception e)
             {
                 MainForm.Meldung("H Protel_getNst " + e.StackTrace.ToString());
-                return retourString;
+                return datensatz;
             }
         }
 
@@ -2107,34 +2107,34 @@ namespace FIAStoCIL
             try
             {
                 int iNST = Convert.ToInt16(inNst);
-                TlnDat retourString;
+                TlnDat datensatz;
                 for (int i = 0; i < Nstn.Count; i++)
                 {
                     if (Nstn[i].Nst == iNST)
                     {
                         {
-                            retourString = Nstn[i];
-                            retourString.A_ber = bar;
-                            Nstn[i] = retourString;
+                            datensatz = Nstn[i];
+                            datensatz.A_ber = bar;
+                            Nstn[i] = datensatz;
                             return;
                         }
                     }
                 }
-                retourString = new TlnDat { };
-                retourString.Nst = iNST;
-                retourString.Name = " ";
-                retourString.InDat = "      ";
-                retourString.OutDat = "      ";
-                retourString.W_Zeit = "    ";
-                retourString.W_Stat = 0;
-                retourString.R_Stat = 0;
-                retourString.Sprache = 6;
-                retourString.A_ber = bar;
-                retourString.Credit = 10;
-                retourString.ZiZiwahl = 1;
-                retourString.R_Stat = 0;
-                retourString.G_Stat = 0;
-                Nstn.Add(retourString);
+                datensatz = new TlnDat { };
+                datensatz.Nst = iNST;
+                datensatz.Name = " ";
+                datensatz.InDat = "      ";
+                datensatz.OutDat = "      ";
+                datensatz.W_Zeit = "    ";
+                datensatz.W_Stat = 0;
+                datensatz.R_Stat = 0;
+                datensatz.Sprache = 6;
+                datensatz.A_ber = bar;
+                datensatz.Credit = 10;
+                datensatz.ZiZiwahl = 1;
+                datensatz.R_Stat = 0;
+                datensatz.G_Stat = 0;
+                Nstn.Add(datensatz);
             }
             catch (Exception e)
             {
@@ -2155,29 +2155,29 @@ namespace FIAStoCIL
                 {
                     if (Nstn[i].Nst == iNST)
                     {
-                        TlnDat retourString1;
+                        TlnDat vorhanden;
                         {
-                            retourString1 = Nstn[i];
-                            retourString1.R_Stat = iStatus;
-                            Nstn[i] = retourString1;
+                            vorhanden = Nstn[i];
+                            vorhanden.R_Stat = iStatus;
+                            Nstn[i] = vorhanden;
                             return;
                         }
                     }
                 }
-                TlnDat retourString = new TlnDat { };
-                retourString.Nst = iNST;
-                retourString.Name = " ";
-                retourString.InDat = "      ";
-                retourString.OutDat = "      ";
-                retourString.W_Zeit = "    ";
-                retourString.W_Stat = 0;
-                retourString.R_Stat = iStatus;
-                retourString.Sprache = 6;
-                retourString.A_ber = 0;
-                retourString.Credit = 10;
-                retourString.ZiZiwahl = 1;
-                retourString.G_Stat = 0;
-                Nstn.Add(retourString);
+                TlnDat datensatz = new TlnDat { };
+                datensatz.Nst = iNST;
+                datensatz.Name = " ";
+                datensatz.InDat = "      ";
+                datensatz.OutDat = "      ";
+                datensatz.W_Zeit = "    ";
+                datensatz.W_Stat = 0;
+                datensatz.R_Stat = iStatus;
+                datensatz.Sprache = 6;
+                datensatz.A_ber = 0;
+                datensatz.Credit = 10;
+                datensatz.ZiZiwahl = 1;
+                datensatz.G_Stat = 0;
+                Nstn.Add(datensatz);
             }
             catch (Exception e)
             {
@@ -2194,41 +2194,41 @@ namespace FIAStoCIL
             try
             {
                 int iNST = Convert.ToInt16(inNst);
-                TlnDat retourString;
+                TlnDat datensatz;
                 for (int i = 0; i < Nstn.Count; i++)
                 {
                     if (Nstn[i].Nst == iNST)
                     {
                         {
-                            retourString = Nstn[i];
-                            retourString.W_Zeit = zeit;
+                            datensatz = Nstn[i];
+                            datensatz.W_Zeit = zeit;
                             if (zeit == "    ")
-                                retourString.W_Stat = 0;
+                                datensatz.W_Stat = 0;
                             else
-                                retourString.W_Stat = 1;
-                            Nstn[i] = retourString;
+                                datensatz.W_Stat = 1;
+                            Nstn[i] = datensatz;
                             return;
                         }
                     }
                 }
-                retourString = new TlnDat { };
-                retourString.Nst = iNST;
-                retourString.Name = " ";
-                retourString.InDat = "      ";
-                retourString.OutDat = "      ";
-                retourString.W_Zeit = zeit;
+                datensatz = new TlnDat { };
+                datensatz.Nst = iNST;
+                datensatz.Name = " ";
+                datensatz.InDat = "      ";
+                datensatz.OutDat = "      ";
+                datensatz.W_Zeit = zeit;
                 if (zeit == "    ")
-                    retourString.W_Stat = 0;
+                    datensatz.W_Stat = 0;
                 else
-                    retourString.W_Stat = 1;
-                retourString.R_Stat = 0;
-                retourString.Sprache = 6;
-                retourString.A_ber = 0;
-                retourString.Credit = 10;
-                retourString.ZiZiwahl = 1;
-                retourString.R_Stat = 0;
-                retourString.G_Stat = 0;
-                Nstn.Add(retourString);
+                    datensatz.W_Stat = 1;
+                datensatz.R_Stat = 0;
+                datensatz.Sprache = 6;
+                datensatz.A_ber = 0;
+                datensatz.Credit = 10;
+                datensatz.ZiZiwahl = 1;
+                datensatz.R_Stat = 0;
+                datensatz.G_Stat = 0;
+                Nstn.Add(datensatz);
             }
             catch (Exception e)
             {
@@ -2245,8 +2245,8 @@ namespace FIAStoCIL
             int WeckSta, int Amtber, int Credit ,int ZiZi ,int RoomStat, int GuestStat, int Sprache)
         {
             int i = 0;
-            TlnDat retourString = new TlnDat { };
-            retourString.Nst = 0;
+            TlnDat datensatz = new TlnDat { };
+            datensatz.Nst = 0;
             try
             {
                 for (; i < Nstn.Count; i++)
@@ -2255,36 +2255,36 @@ namespace FIAStoCIL
                     {
                         try
                         {
-                            retourString = Nstn[i];
+                            datensatz = Nstn[i];
                             if (Name != "keinName")
-                                retourString.Name = Name;
-                            retourString.W_Stat = WeckSta;
+                                datensatz.Name = Name;
+                            datensatz.W_Stat = WeckSta;
                             if (Amtber < 3)
-                                retourString.A_ber = Amtber;
+                                datensatz.A_ber = Amtber;
                             if (ChIn.Length > 0)
                             {
-                                retourString.InDat = ChIn.PadRight(6, ' ');
+                                datensatz.InDat = ChIn.PadRight(6, ' ');
                             }
                             else
                             {
-                                retourString.InDat = "      ";
+                                datensatz.InDat = "      ";
                             }
                             if (ChOut.Length > 0)
                             {
-                                retourString.OutDat = ChOut.PadRight(6, ' ');
+                                datensatz.OutDat = ChOut.PadRight(6, ' ');
                             }
                             else
                             {
-                                retourString.OutDat = "      ";
+                                datensatz.OutDat = "      ";
                             }
                             // An existing entry pads the wake time with '0' on the right, so ""
                             // becomes "0000". A new entry pads with blanks, so "" becomes "    ".
-                            retourString.W_Zeit = Weckzeit.PadRight(4, '0');
-                            retourString.Credit = Credit;
-                            retourString.ZiZiwahl = ZiZi;
-                            retourString.R_Stat = RoomStat;
-                            retourString.Sprache = Sprache;
-                            Nstn[i] = retourString;
+                            datensatz.W_Zeit = Weckzeit.PadRight(4, '0');
+                            datensatz.Credit = Credit;
+                            datensatz.ZiZiwahl = ZiZi;
+                            datensatz.R_Stat = RoomStat;
+                            datensatz.Sprache = Sprache;
+                            Nstn[i] = datensatz;
                         }
                         catch { }
                         return Nstn[i];
@@ -2293,48 +2293,48 @@ namespace FIAStoCIL
                 if (Anlegen == true)
                 {
                     {
-                        retourString.Nst = Nst;
+                        datensatz.Nst = Nst;
                         if (Name != "keinName")
-                            retourString.Name = Name;
+                            datensatz.Name = Name;
                         else
-                            retourString.Name = " ";
+                            datensatz.Name = " ";
                         if (ChIn.Length > 0)
                         {
-                            retourString.InDat = ChIn.PadRight(6, ' ');
+                            datensatz.InDat = ChIn.PadRight(6, ' ');
                         }
                         else
                         {
-                            retourString.InDat = "      ";
+                            datensatz.InDat = "      ";
                         }
                         if (ChOut.Length > 0)
                         {
-                            retourString.OutDat = ChOut.PadRight(6, ' ');
+                            datensatz.OutDat = ChOut.PadRight(6, ' ');
                         }
                         else
                         {
-                            retourString.OutDat = "      ";
+                            datensatz.OutDat = "      ";
                         }
-                        retourString.W_Zeit = Weckzeit.PadRight(4, ' ');
-                        retourString.W_Stat = WeckSta;
+                        datensatz.W_Zeit = Weckzeit.PadRight(4, ' ');
+                        datensatz.W_Stat = WeckSta;
                         // A new entry ignores the credit, ZiZi, room status and language arguments
                         // and takes the defaults: language 6, credit 10, ZiZiwahl 1 and room
                         // status 0.
-                        retourString.R_Stat = 0;
-                        retourString.Sprache = 6;
-                        retourString.A_ber = Amtber;
-                        retourString.Credit = 10;
-                        retourString.ZiZiwahl = 1;
-                        retourString.R_Stat = 0;
-                        retourString.G_Stat = 0;
-                        Nstn.Add(retourString);
+                        datensatz.R_Stat = 0;
+                        datensatz.Sprache = 6;
+                        datensatz.A_ber = Amtber;
+                        datensatz.Credit = 10;
+                        datensatz.ZiZiwahl = 1;
+                        datensatz.R_Stat = 0;
+                        datensatz.G_Stat = 0;
+                        Nstn.Add(datensatz);
                     }
                 }
-                return retourString;
+                return datensatz;
             }
             catch (Exception e)
             {
                 MainForm.Meldung("H Protel_getNst "  + e.StackTrace.ToString());
-                return retourString;
+                return datensatz;
             }
         }
     }
