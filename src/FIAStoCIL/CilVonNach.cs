@@ -614,7 +614,6 @@ namespace FIAStoCIL
 
             string fiasText;
             string fwdText;
-            string pmsvar;
 
             TlnDat myDatensatz;
 
@@ -623,7 +622,6 @@ namespace FIAStoCIL
             // non-numeric room, is reported and gives "" through the outer catch.
             if (vomHotel.Length > 0)
             {
-                pmsvar = vomHotel;
                 myIndat = "";
                 myOutdat = "";
                 mylanguage = 0;
@@ -631,7 +629,7 @@ namespace FIAStoCIL
                 myclass = 0;
                 try
                 {
-                    tmp = pmsvar.Substring(19, 4).Trim();
+                    tmp = vomHotel.Substring(19, 4).Trim();
                     // ToInt16 limits rooms to 32767. The CheckIn, CheckOut and similar methods
                     // throw above 9999, and that also ends in "" here.
                     myroom = System.Convert.ToInt16(tmp);
@@ -640,7 +638,7 @@ namespace FIAStoCIL
                     // (customer "API") or through Mitel text commands.
                     if (MainForm.Conf.telanl != Fias.Fias.TELANL.UCM62XX)
                     {
-                        switch (pmsvar.Substring(0, 2))
+                        switch (vomHotel.Substring(0, 2))
                         {
                             // Check out 
                             case "60":
@@ -648,16 +646,16 @@ namespace FIAStoCIL
                                     // The name field is 35 characters wide starting at column 24.
                                     // Arrival is at 60, departure at 67, language at 74–76, credit
                                     // at 78 and class at 80.
-                                    name = pmsvar.Substring(24, 35).Trim();
+                                    name = vomHotel.Substring(24, 35).Trim();
                                     Umlaute(ref name);
-                                    myIndat = pmsvar.Substring(60, 6);
-                                    myOutdat = pmsvar.Substring(67, 6);
+                                    myIndat = vomHotel.Substring(60, 6);
+                                    myOutdat = vomHotel.Substring(67, 6);
                                     try
                                     {
                                         // Language, credit and class each fall back to 0 when
                                         // their columns are not numeric, so a blank field does not
                                         // reject the whole record.
-                                        mylanguage = System.Convert.ToInt32(pmsvar.Substring(74, 3));
+                                        mylanguage = System.Convert.ToInt32(vomHotel.Substring(74, 3));
                                     }
                                     catch
                                     {
@@ -665,7 +663,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myCredit = System.Convert.ToInt32(pmsvar.Substring(78, 1));
+                                        myCredit = System.Convert.ToInt32(vomHotel.Substring(78, 1));
                                     }
                                     catch
                                     {
@@ -673,7 +671,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myclass = System.Convert.ToInt32(pmsvar.Substring(80, 1));
+                                        myclass = System.Convert.ToInt32(vomHotel.Substring(80, 1));
                                     }
                                     catch
                                     {
@@ -708,13 +706,13 @@ namespace FIAStoCIL
                             // Check in 
                             case "61":
                                 {
-                                    name = pmsvar.Substring(24, 35).Trim();
+                                    name = vomHotel.Substring(24, 35).Trim();
                                     Umlaute(ref name);
-                                    myIndat = pmsvar.Substring(60, 6);
-                                    myOutdat = pmsvar.Substring(67, 6);
+                                    myIndat = vomHotel.Substring(60, 6);
+                                    myOutdat = vomHotel.Substring(67, 6);
                                     try
                                     {
-                                        mylanguage = System.Convert.ToInt32(pmsvar.Substring(74, 3));
+                                        mylanguage = System.Convert.ToInt32(vomHotel.Substring(74, 3));
                                     }
                                     catch
                                     {
@@ -722,7 +720,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myCredit = System.Convert.ToInt32(pmsvar.Substring(78, 1));
+                                        myCredit = System.Convert.ToInt32(vomHotel.Substring(78, 1));
                                     }
                                     catch
                                     {
@@ -730,7 +728,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myclass = System.Convert.ToInt32(pmsvar.Substring(80, 1));
+                                        myclass = System.Convert.ToInt32(vomHotel.Substring(80, 1));
                                     }
                                     catch
                                     {
@@ -762,13 +760,13 @@ namespace FIAStoCIL
                             // Guestdata update
                             case "62":
                                 {
-                                    name = pmsvar.Substring(24, 35).Trim();
+                                    name = vomHotel.Substring(24, 35).Trim();
                                     Umlaute(ref name);
-                                    myIndat = pmsvar.Substring(60, 6);
-                                    myOutdat = pmsvar.Substring(67, 6);
+                                    myIndat = vomHotel.Substring(60, 6);
+                                    myOutdat = vomHotel.Substring(67, 6);
                                     try
                                     {
-                                        mylanguage = System.Convert.ToInt32(pmsvar.Substring(74, 3));
+                                        mylanguage = System.Convert.ToInt32(vomHotel.Substring(74, 3));
                                     }
                                     catch
                                     {
@@ -776,7 +774,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myCredit = System.Convert.ToInt32(pmsvar.Substring(78, 1));
+                                        myCredit = System.Convert.ToInt32(vomHotel.Substring(78, 1));
                                     }
                                     catch
                                     {
@@ -784,7 +782,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myclass = System.Convert.ToInt32(pmsvar.Substring(80, 1));
+                                        myclass = System.Convert.ToInt32(vomHotel.Substring(80, 1));
                                     }
                                     catch
                                     {
@@ -794,7 +792,7 @@ namespace FIAStoCIL
                                     // the input rather than the parsed values, so non-numeric text
                                     // is passed through as it stands.
                                     fiasText = Head(30, myroom).PadRight(24,' ') + name.PadRight(36,' ') + myIndat.PadRight(7,' ') +
-                                        myOutdat.PadRight(7,' ') + pmsvar.Substring(74, 3) + " " + pmsvar.Substring(80, 1) + " ";
+                                        myOutdat.PadRight(7,' ') + vomHotel.Substring(74, 3) + " " + vomHotel.Substring(80, 1) + " ";
                                     SetNst(true, System.Convert.ToInt32(tmp), name, myIndat, myOutdat, "", 0, 1, myCredit, 1, 0, myclass, mylanguage);
 
                                     myIndat = myIndat.Insert(4, ".");
@@ -833,7 +831,7 @@ namespace FIAStoCIL
                                 {
                                     // The wake time is four digits HHmm at columns 87–90. A colon
                                     // is inserted below so it can be parsed as a time of day.
-                                    zeit = pmsvar.Substring(87, 4);
+                                    zeit = vomHotel.Substring(87, 4);
                                     SetNstWeckzeit(tmp, zeit);
 
                                     fiasText = Head(40, myroom).PadRight(87, ' ') + zeit + " 1 ";
@@ -881,7 +879,7 @@ namespace FIAStoCIL
                             // Doorstatus
                             case "70":
                                 {
-                                    string status = pmsvar.Substring(82, 3);
+                                    string status = vomHotel.Substring(82, 3);
                                     SetNstRoomStatus(tmp, status);
 
                                     // The three-character door status sits at column 82 of the
@@ -935,13 +933,12 @@ namespace FIAStoCIL
                     }
                     else if (MainForm.Conf.telanl == Fias.Fias.TELANL.UCM62XX)
                     {
-                        tmp = pmsvar.Substring(19, 4).Trim();
                         // The UCM path uses the shared running number in MainForm, which wraps at
                         // 1000. It does not use this instance's LfNr.
                         MainForm.LfNr++;
                         MainForm.LfNr %= 1000;
                         string befehl;
-                        switch (pmsvar.Substring(0, 2))
+                        switch (vomHotel.Substring(0, 2))
                         {
                             // Check out 
                             case "60":
@@ -966,13 +963,13 @@ namespace FIAStoCIL
                                         befehl = String.Format("RST2 {0,5}", tmp);
                                         Mitel.zurMitel.Add(befehl);
                                     }
-                                    name = pmsvar.Substring(24, 35).Trim();
+                                    name = vomHotel.Substring(24, 35).Trim();
                                     Umlaute(ref name);
-                                    myIndat = pmsvar.Substring(60, 6);
-                                    myOutdat = pmsvar.Substring(67, 6);
+                                    myIndat = vomHotel.Substring(60, 6);
+                                    myOutdat = vomHotel.Substring(67, 6);
                                     try
                                     {
-                                        mylanguage = System.Convert.ToInt32(pmsvar.Substring(74, 3));
+                                        mylanguage = System.Convert.ToInt32(vomHotel.Substring(74, 3));
                                     }
                                     catch
                                     {
@@ -980,7 +977,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myCredit = System.Convert.ToInt32(pmsvar.Substring(78, 1));
+                                        myCredit = System.Convert.ToInt32(vomHotel.Substring(78, 1));
                                     }
                                     catch
                                     {
@@ -988,7 +985,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myclass = System.Convert.ToInt32(pmsvar.Substring(80, 1));
+                                        myclass = System.Convert.ToInt32(vomHotel.Substring(80, 1));
                                     }
                                     catch
                                     {
@@ -1004,7 +1001,7 @@ namespace FIAStoCIL
                             // Check in 
                             case "61":
                                 {
-                                    name = pmsvar.Substring(24, 35).Trim();
+                                    name = vomHotel.Substring(24, 35).Trim();
                                     // An empty name is replaced with "Zimmer" so the exchange
                                     // never gets a blank display name.
                                     if (name == "")
@@ -1030,11 +1027,11 @@ namespace FIAStoCIL
                                         befehl = String.Format("RST3 {0,5}", tmp);
                                         Mitel.zurMitel.Add(befehl);
                                     }
-                                    myIndat = pmsvar.Substring(60, 6);
-                                    myOutdat = pmsvar.Substring(67, 6);
+                                    myIndat = vomHotel.Substring(60, 6);
+                                    myOutdat = vomHotel.Substring(67, 6);
                                     try
                                     {
-                                        mylanguage = System.Convert.ToInt32(pmsvar.Substring(74, 3));
+                                        mylanguage = System.Convert.ToInt32(vomHotel.Substring(74, 3));
                                     }
                                     catch
                                     {
@@ -1042,7 +1039,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myCredit = System.Convert.ToInt32(pmsvar.Substring(78, 1));
+                                        myCredit = System.Convert.ToInt32(vomHotel.Substring(78, 1));
                                     }
                                     catch
                                     {
@@ -1050,7 +1047,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myclass = System.Convert.ToInt32(pmsvar.Substring(80, 1));
+                                        myclass = System.Convert.ToInt32(vomHotel.Substring(80, 1));
                                     }
                                     catch
                                     {
@@ -1064,7 +1061,7 @@ namespace FIAStoCIL
                             // Guestdata update
                             case "62":
                                 {
-                                    name = pmsvar.Substring(24, 35).Trim();
+                                    name = vomHotel.Substring(24, 35).Trim();
                                     Umlaute(ref name);
                                     if (name == "")
                                     {
@@ -1082,11 +1079,11 @@ namespace FIAStoCIL
                                         befehl = String.Format("NAM2 {1,-20} {0,5}", tmp, name);
                                         Mitel.zurMitel.Add(befehl);
                                     }
-                                    myIndat = pmsvar.Substring(60, 6);
-                                    myOutdat = pmsvar.Substring(67, 6);
+                                    myIndat = vomHotel.Substring(60, 6);
+                                    myOutdat = vomHotel.Substring(67, 6);
                                     try
                                     {
-                                        mylanguage = System.Convert.ToInt32(pmsvar.Substring(74, 3));
+                                        mylanguage = System.Convert.ToInt32(vomHotel.Substring(74, 3));
                                     }
                                     catch
                                     {
@@ -1094,7 +1091,7 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myCredit = System.Convert.ToInt32(pmsvar.Substring(78, 1));
+                                        myCredit = System.Convert.ToInt32(vomHotel.Substring(78, 1));
                                     }
                                     catch
                                     {
@@ -1102,14 +1099,14 @@ namespace FIAStoCIL
                                     }
                                     try
                                     {
-                                        myclass = System.Convert.ToInt32(pmsvar.Substring(80, 1));
+                                        myclass = System.Convert.ToInt32(vomHotel.Substring(80, 1));
                                     }
                                     catch
                                     {
                                         myclass = 0;
                                     }
                                     fiasText = Head(30, myroom).PadRight(24, ' ') + name.PadRight(36, ' ') + myIndat.PadRight(7, ' ') +
-                                        myOutdat.PadRight(7, ' ') + pmsvar.Substring(74, 3) + " " + pmsvar.Substring(80, 1) + " ";
+                                        myOutdat.PadRight(7, ' ') + vomHotel.Substring(74, 3) + " " + vomHotel.Substring(80, 1) + " ";
 
                                     return fiasText;
                                 }
@@ -1151,7 +1148,7 @@ namespace FIAStoCIL
                             // Wake up set 
                             case "65":
                                 {
-                                    zeit = pmsvar.Substring(87, 4);
+                                    zeit = vomHotel.Substring(87, 4);
                                     if (MainForm.Conf.Kunde.ToUpper() == "API")
                                     {
                                         string alles;
@@ -1163,7 +1160,7 @@ namespace FIAStoCIL
                                         // tomorrow. Example: at 23:10, a wake time of 0630 is sent
                                         // with tomorrow's date.
                                         jetztmin = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
-                                        nachtmin = System.Convert.ToInt32(pmsvar.Substring(87, 2)) * 60 + System.Convert.ToInt32(pmsvar.Substring(89, 2));
+                                        nachtmin = System.Convert.ToInt32(vomHotel.Substring(87, 2)) * 60 + System.Convert.ToInt32(vomHotel.Substring(89, 2));
                                         hier = System.DateTime.Now;
                                         if (nachtmin < jetztmin)
                                         {
@@ -1181,7 +1178,6 @@ namespace FIAStoCIL
                                         befehl = String.Format("WKP{1,4}{0,5}", tmp, zeit);
                                         Mitel.zurMitel.Add(befehl);
                                     } 
-                                    zeit = pmsvar.Substring(87, 4);
                                     SetNstWeckzeit(tmp, zeit);
 
                                     fiasText = Head(40, myroom).PadRight(87, ' ') + zeit + " 1 ";
@@ -1191,7 +1187,7 @@ namespace FIAStoCIL
                             // Wake up clear 
                             case "66":
                                 {
-                                    zeit = pmsvar.Substring(87, 4);
+                                    zeit = vomHotel.Substring(87, 4);
                                     if (MainForm.Conf.Kunde.ToUpper() == "API")
                                     {
                                         string alles;
