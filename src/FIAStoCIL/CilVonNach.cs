@@ -601,7 +601,7 @@ namespace FIAStoCIL
         /// </summary>
         public string vonCilNachFias(string vomHotel)
         {
-            string tmp;
+            string nst;
             string zeit;
             string name;
             string myIndat;
@@ -629,10 +629,10 @@ namespace FIAStoCIL
                 myclass = 0;
                 try
                 {
-                    tmp = vomHotel.Substring(19, 4).Trim();
+                    nst = vomHotel.Substring(19, 4).Trim();
                     // ToInt16 limits rooms to 32767. The CheckIn, CheckOut and similar methods
                     // throw above 9999, and that also ends in "" here.
-                    myroom = System.Convert.ToInt16(tmp);
+                    myroom = System.Convert.ToInt16(nst);
                     // Two paths exist. Most exchanges are driven through the sendComand record
                     // protocol. The UCM62XX exchange is driven either through its REST API
                     // (customer "API") or through Mitel text commands.
@@ -689,7 +689,7 @@ namespace FIAStoCIL
 
                                     // The room table is updated before the exchange command is
                                     // sent, so the table changes even if sending fails.
-                                    SetNst(true, System.Convert.ToInt32(tmp), name, myIndat, myOutdat, "", 0, 0, myCredit, 1, 0, myclass, mylanguage);
+                                    SetNst(true, myroom, name, myIndat, myOutdat, "", 0, 0, myCredit, 1, 0, myclass, mylanguage);
 
                                     // Dots are put into the six-digit date so it can be parsed as
                                     // a date. The insert at 4 comes first so that position 2 still
@@ -737,7 +737,7 @@ namespace FIAStoCIL
                                     fwdText = String.Format(name.PadRight(35, ' ') + " " + myIndat + " " +
                                         myOutdat + " {0,3:000} {1,1:0} ", kuerzen(100, mylanguage), kuerzen(10, myCredit));
                                     fiasText = Head(10, myroom).PadRight(24) + fwdText;
-                                    SetNst(true, System.Convert.ToInt32(tmp), name, myIndat, myOutdat, "", 0, 1, myCredit, 1, 0, myclass, mylanguage);
+                                    SetNst(true, myroom, name, myIndat, myOutdat, "", 0, 1, myCredit, 1, 0, myclass, mylanguage);
 
                                     myIndat = myIndat.Insert(4, ".");
                                     myIndat = myIndat.Insert(2, ".");
@@ -793,7 +793,7 @@ namespace FIAStoCIL
                                     // is passed through as it stands.
                                     fiasText = Head(30, myroom).PadRight(24,' ') + name.PadRight(36,' ') + myIndat.PadRight(7,' ') +
                                         myOutdat.PadRight(7,' ') + vomHotel.Substring(74, 3) + " " + vomHotel.Substring(80, 1) + " ";
-                                    SetNst(true, System.Convert.ToInt32(tmp), name, myIndat, myOutdat, "", 0, 1, myCredit, 1, 0, myclass, mylanguage);
+                                    SetNst(true, myroom, name, myIndat, myOutdat, "", 0, 1, myCredit, 1, 0, myclass, mylanguage);
 
                                     myIndat = myIndat.Insert(4, ".");
                                     myIndat = myIndat.Insert(2, ".");
@@ -832,7 +832,7 @@ namespace FIAStoCIL
                                     // The wake time is four digits HHmm at columns 87–90. A colon
                                     // is inserted below so it can be parsed as a time of day.
                                     zeit = vomHotel.Substring(87, 4);
-                                    SetNstWeckzeit(tmp, zeit);
+                                    SetNstWeckzeit(nst, zeit);
 
                                     fiasText = Head(40, myroom).PadRight(87, ' ') + zeit + " 1 ";
                                     zeit = zeit.Insert(2, ":");
@@ -845,7 +845,7 @@ namespace FIAStoCIL
                                 {
                                     // Four blanks as the wake time mark a cleared wake-up.
                                     // SetNstWeckzeit sets W_Stat to 0 for exactly that value.
-                                    SetNstWeckzeit(tmp, "    ");
+                                    SetNstWeckzeit(nst, "    ");
                                     fiasText = Head(42, myroom).PadRight(87, ' ') + "0000 ";
                                     LoescheWeckruf(myroom);
                                     return fiasText;
@@ -856,7 +856,7 @@ namespace FIAStoCIL
                                 {
                                     // 0 bars outside lines and 1 releases them. Only the local
                                     // table is changed, and the echo is just the header.
-                                    SetNstBarUnbar(tmp, 0);
+                                    SetNstBarUnbar(nst, 0);
                                     fiasText = Head(43, myroom);
                                     return fiasText;
                                 }
@@ -864,7 +864,7 @@ namespace FIAStoCIL
                             // Amtsberechtigung freigeben
                             case "68":
                                 {
-                                    SetNstBarUnbar(tmp, 1);
+                                    SetNstBarUnbar(nst, 1);
                                     fiasText = Head(44, myroom);
                                     return fiasText;
                                 }
@@ -880,7 +880,7 @@ namespace FIAStoCIL
                             case "70":
                                 {
                                     string status = vomHotel.Substring(82, 3);
-                                    SetNstRoomStatus(tmp, status);
+                                    SetNstRoomStatus(nst, status);
 
                                     // The three-character door status sits at column 82 of the
                                     // echo, which matches where it was read.
@@ -901,7 +901,7 @@ namespace FIAStoCIL
                                     // An unknown room gets a default record from getNst. That
                                     // record is not added to the table.
                                     myDatensatz = new TlnDat { };
-                                    myDatensatz = getNst(tmp);
+                                    myDatensatz = getNst(nst);
                                     // The short and the long guest data layouts differ in the
                                     // credit width (one digit or three, left-aligned) and in an
                                     // extra digit for ZiZiwahl followed by "1".
@@ -950,17 +950,17 @@ namespace FIAStoCIL
                                     // run.
                                     if (MainForm.Conf.Kunde.ToUpper() == "API")
                                     {
-                                        alles = ClassUMC.checkOut("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp);
-                                        Meldung(this, MeldungsTye.AUFTRAG, "CheckOut Nst " + tmp + " " + alles);
+                                        alles = ClassUMC.checkOut("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst);
+                                        Meldung(this, MeldungsTye.AUFTRAG, "CheckOut Nst " + nst + " " + alles);
                                     }
                                     else
                                     {
                                         // A check-out is sent as CHK0 and then RST2, and a
                                         // check-in as CHK1, NAM2 and RST3. The room is
                                         // right-aligned in five columns.
-                                        befehl = String.Format("CHK0 {0,5}", tmp);
+                                        befehl = String.Format("CHK0 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
-                                        befehl = String.Format("RST2 {0,5}", tmp);
+                                        befehl = String.Format("RST2 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     name = vomHotel.Substring(24, 35).Trim();
@@ -1012,19 +1012,19 @@ namespace FIAStoCIL
                                     {
                                         string alles;
 
-                                        alles = ClassUMC.checkIn("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp, name);
-                                        Meldung(this, MeldungsTye.AUFTRAG, "CheckIn Nst " + tmp + " (" + name + ") " + alles);
+                                        alles = ClassUMC.checkIn("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, name);
+                                        Meldung(this, MeldungsTye.AUFTRAG, "CheckIn Nst " + nst + " (" + name + ") " + alles);
                                     }
                                     else
                                     {
-                                        befehl = String.Format("CHK1 {0,5}", tmp);
+                                        befehl = String.Format("CHK1 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                         // Argument 1 (the name, left-aligned to 20) comes before
                                         // argument 0 (the room) because the command expects the
                                         // name first.
-                                        befehl = String.Format("NAM2 {1,-20} {0,5}", tmp, name);
+                                        befehl = String.Format("NAM2 {1,-20} {0,5}", nst, name);
                                         Mitel.zurMitel.Add(befehl);
-                                        befehl = String.Format("RST3 {0,5}", tmp);
+                                        befehl = String.Format("RST3 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     myIndat = vomHotel.Substring(60, 6);
@@ -1071,12 +1071,12 @@ namespace FIAStoCIL
                                     {
                                         string alles;
 
-                                        alles = ClassUMC.update("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp, name);
-                                        Meldung(this, MeldungsTye.AUFTRAG, "UpDate Nst " + tmp + " (" + name + ") " + alles);
+                                        alles = ClassUMC.update("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, name);
+                                        Meldung(this, MeldungsTye.AUFTRAG, "UpDate Nst " + nst + " (" + name + ") " + alles);
                                     }
                                     else
                                     {
-                                        befehl = String.Format("NAM2 {1,-20} {0,5}", tmp, name);
+                                        befehl = String.Format("NAM2 {1,-20} {0,5}", nst, name);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     myIndat = vomHotel.Substring(60, 6);
@@ -1116,7 +1116,7 @@ namespace FIAStoCIL
                                 {
                                     if (MainForm.Conf.Kunde.ToUpper() != "API")
                                     {
-                                        befehl = String.Format("MW 1 {0,5}", tmp);
+                                        befehl = String.Format("MW 1 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     else
@@ -1134,7 +1134,7 @@ namespace FIAStoCIL
                                 {
                                     if (MainForm.Conf.Kunde.ToUpper() != "API")
                                     {
-                                        befehl = String.Format("MW 0 {0,5}", tmp);
+                                        befehl = String.Format("MW 0 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     else
@@ -1167,18 +1167,18 @@ namespace FIAStoCIL
                                             hier = hier.AddDays(1);
                                         }
 
-                                        alles = ClassUMC.setzeWeckruf("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp, hier.ToString("yyyyMMdd"), zeit, "1");
-                                        Meldung(this, MeldungsTye.AUFTRAG, "Weckruf Nst " + tmp + " um " + zeit + " " + alles);
+                                        alles = ClassUMC.setzeWeckruf("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, hier.ToString("yyyyMMdd"), zeit, "1");
+                                        Meldung(this, MeldungsTye.AUFTRAG, "Weckruf Nst " + nst + " um " + zeit + " " + alles);
                                     }
                                     else
                                     {
                                         // The command is WKP followed by the HHmm time in four
                                         // columns and the room in five. A time of four blanks
                                         // clears the wake-up.
-                                        befehl = String.Format("WKP{1,4}{0,5}", tmp, zeit);
+                                        befehl = String.Format("WKP{1,4}{0,5}", nst, zeit);
                                         Mitel.zurMitel.Add(befehl);
                                     } 
-                                    SetNstWeckzeit(tmp, zeit);
+                                    SetNstWeckzeit(nst, zeit);
 
                                     fiasText = Head(40, myroom).PadRight(87, ' ') + zeit + " 1 ";
                                     return fiasText;
@@ -1194,12 +1194,12 @@ namespace FIAStoCIL
                                         // The clear is sent as a wake-up with flag "0" and the
                                         // current date and time. The time uses "hhmm", which is
                                         // the 12-hour clock.
-                                        alles = ClassUMC.setzeWeckruf("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp, DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("hhmm"), "0");
-                                        Meldung(this, MeldungsTye.AUFTRAG, "Weckruf gelöscht Nst "+tmp+" "+alles);
+                                        alles = ClassUMC.setzeWeckruf("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("hhmm"), "0");
+                                        Meldung(this, MeldungsTye.AUFTRAG, "Weckruf gelöscht Nst "+nst+" "+alles);
                                     }
                                     else
                                     {
-                                        befehl = String.Format("WKP{1,4}{0,5}", tmp, "    ");
+                                        befehl = String.Format("WKP{1,4}{0,5}", nst, "    ");
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     fiasText = Head(42, myroom).PadRight(87, ' ') + "0000 ";
@@ -1214,13 +1214,13 @@ namespace FIAStoCIL
                                         string alles;
                                         // Over the API, "0" bars and "3" releases outside lines,
                                         // and no echo is returned.
-                                        alles = ClassUMC.barunbar("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp, "0");
-                                        Meldung(this, MeldungsTye.AUFTRAG, "Amtsberechtigung gesperrt Nst "+tmp+" "+alles);
+                                        alles = ClassUMC.barunbar("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, "0");
+                                        Meldung(this, MeldungsTye.AUFTRAG, "Amtsberechtigung gesperrt Nst "+nst+" "+alles);
                                         return "";
                                     }
                                     else
                                     {
-                                        befehl = String.Format("RST2 {0,5}", tmp);
+                                        befehl = String.Format("RST2 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     fiasText = Head(43, myroom);
@@ -1233,13 +1233,13 @@ namespace FIAStoCIL
                                     if (MainForm.Conf.Kunde.ToUpper() == "API")
                                     {
                                         string alles;
-                                        alles = ClassUMC.barunbar("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, tmp, "3");
-                                        Meldung(this, MeldungsTye.AUFTRAG, "Amtsberechtigung für Nst "+tmp+" "+alles);
+                                        alles = ClassUMC.barunbar("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, "3");
+                                        Meldung(this, MeldungsTye.AUFTRAG, "Amtsberechtigung für Nst "+nst+" "+alles);
                                         return "";
                                     }
                                     else
                                     {
-                                        befehl = String.Format("RST3 {0,5}", tmp);
+                                        befehl = String.Format("RST3 {0,5}", nst);
                                         Mitel.zurMitel.Add(befehl);
                                     }
                                     fiasText = Head(44, myroom);
