@@ -249,7 +249,7 @@ namespace FIAStoCIL
                                                 }
                                                 catch
                                                 {
-                                                    zeit = myDatetime.ToString("HHmm"); ;
+                                                    zeit = myDatetime.ToString("HHmm");
                                                 }
                                                 break;
                                             }
@@ -900,7 +900,6 @@ namespace FIAStoCIL
                                 {
                                     // An unknown room gets a default record from getNst. That
                                     // record is not added to the table.
-                                    myDatensatz = new TlnDat { };
                                     myDatensatz = getNst(nst);
                                     // The short and the long guest data layouts differ in the
                                     // credit width (one digit or three, left-aligned) and in an
@@ -1283,14 +1282,12 @@ namespace FIAStoCIL
         /// </summary>
         public string Head(int Auftrag, int Nst)
         {
-            DateTime mis;
-            mis = new DateTime();
-            mis = System.DateTime.Now;
+            DateTime myDatetime = System.DateTime.Now;
 
             // kuerzen keeps the running number under 1000 and the room under 10000, so neither field
             // can grow wider than its column.
             string tmp = String.Format("{0,2:00} {1,3:000} {2,11:yyMMdd HHmm} {3,-4} ",
-                                                Auftrag, kuerzen(1000, LfNr), mis, kuerzen(10000, Nst));
+                                                Auftrag, kuerzen(1000, LfNr), myDatetime, kuerzen(10000, Nst));
 
             LfNr++;
             LfNr %= 999;
