@@ -121,7 +121,6 @@ namespace FIAStoCIL
             string cookie = ucmauthenticate(providerurl, in_username, in_passwort);
             if (cookie == "") return "Loginn ERROR";
 
-            String ask;
             StringBuilder sb = new StringBuilder();
             JsonTextWriter writer = new JsonTextWriter(new StringWriter(sb));
             writer.WriteStartObject();
@@ -160,8 +159,7 @@ namespace FIAStoCIL
             writer.WriteEndObject();
             writer.WriteEndObject();
 
-            ask = APIPostCRest(providerurl, sb.ToString());
-            return ask;
+            return APIPostCRest(providerurl, sb.ToString());
         }
         /// <summary>
         /// Checks out the room Nst. Returns the raw reply text, or "FAILED - " plus the body on an
@@ -172,7 +170,6 @@ namespace FIAStoCIL
             string cookie = ucmauthenticate(providerurl, in_username, in_passwort);
             if (cookie == "") return "Loginn ERROR";
 
-            String ask;
             StringBuilder sb = new StringBuilder();
             JsonTextWriter writer = new JsonTextWriter(new StringWriter(sb));
             writer.WriteStartObject();
@@ -199,9 +196,7 @@ namespace FIAStoCIL
             writer.WriteEndObject();
             writer.WriteEndObject();
 
-            ask = APIPostCRest(providerurl, sb.ToString());
-
-            return ask;
+            return APIPostCRest(providerurl, sb.ToString());
         }
         /// <summary>
         /// Checks in a guest on room Nst. Only the first name is filled; dates, language and credit
@@ -212,7 +207,6 @@ namespace FIAStoCIL
             string cookie = ucmauthenticate(providerurl, in_username, in_passwort);
             if (cookie == "") return "Loginn ERROR";
 
-            String ask;
             StringBuilder sb = new StringBuilder();
             JsonTextWriter writer = new JsonTextWriter(new StringWriter(sb));
             writer.WriteStartObject();
@@ -258,9 +252,7 @@ namespace FIAStoCIL
             writer.WriteEndObject();
             writer.WriteEndObject();
 
-            ask = APIPostCRest(providerurl, sb.ToString());
-
-            return ask;
+            return APIPostCRest(providerurl, sb.ToString());
         }
         /// <summary>
         /// Sends the same fields as checkIn, under "update" instead of "checkin". This rewrites the
@@ -271,7 +263,6 @@ namespace FIAStoCIL
             string cookie = ucmauthenticate(providerurl, in_username, in_passwort);
             if (cookie == "") return "Loginn ERROR";
 
-            String ask;
             StringBuilder sb = new StringBuilder();
             JsonTextWriter writer = new JsonTextWriter(new StringWriter(sb));
             writer.WriteStartObject();
@@ -316,9 +307,7 @@ namespace FIAStoCIL
             writer.WriteEndObject();
             writer.WriteEndObject();
 
-            ask = APIPostCRest(providerurl, sb.ToString());
-
-            return ask;
+            return APIPostCRest(providerurl, sb.ToString());
         }
         /// <summary>
         /// Changes only the call class of room Nst through an "update". Unlike update(), it sends
@@ -330,7 +319,6 @@ namespace FIAStoCIL
             string cookie = ucmauthenticate(providerurl, in_username, in_passwort);
             if (cookie == "") return "Loginn ERROR";
 
-            String ask;
             StringBuilder sb = new StringBuilder();
             JsonTextWriter writer = new JsonTextWriter(new StringWriter(sb));
             writer.WriteStartObject();
@@ -371,8 +359,7 @@ namespace FIAStoCIL
             writer.WriteEndObject();
             writer.WriteEndObject();
 
-            ask = APIPostCRest(providerurl, sb.ToString());
-            return ask;
+            return APIPostCRest(providerurl, sb.ToString());
         }
 
         /// <summary>
