@@ -299,11 +299,10 @@ public class Fias {
                                     // failed send is retried.
                                     if (LinkSendeliste.Count > 0)
                                     {
-                                        string autra = LinkSendeliste[0].ToString();
-                                        byte[] reply = System.Text.Encoding.ASCII.GetBytes("\u0002" + autra + "\u0003");
+                                        byte[] reply = System.Text.Encoding.ASCII.GetBytes("\u0002" + LinkSendeliste[0] + "\u0003");
                                         if (socket.SendBytes(reply))
                                         {
-                                            string logtext = LinkSendeliste[0].ToString();
+                                            string logtext = LinkSendeliste[0];
                                             // Everything from "|PW" onward is replaced in the log
                                             // text, so the password is never written to Meldung.
                                             int pw = logtext.IndexOf("|PW");
@@ -314,11 +313,10 @@ public class Fias {
                                     }
                                     else
                                     {
-                                        string lala = Sendeliste[0].ToString();
-                                        byte[] this_byte = System.Text.Encoding.ASCII.GetBytes("\u0002" + lala + "\u0003");
+                                        byte[] this_byte = System.Text.Encoding.ASCII.GetBytes("\u0002" + Sendeliste[0] + "\u0003");
                                         if (socket.SendBytes(this_byte))
                                         {
-                                            Meldung(this, MeldungsTye.AUFTRAG, Sendeliste[0].ToString());
+                                            Meldung(this, MeldungsTye.AUFTRAG, Sendeliste[0]);
                                             lock (Sendeliste) Sendeliste.RemoveAt(0);
                                         }
                                     }
@@ -496,8 +494,7 @@ public class Fias {
                                             {
                                                 if (Meldung != null)
                                                 {
-                                                    string c = client.ToString();
-                                                    Meldung(this, MeldungsTye.MELDUNG, " Fehler beim Senden an " + c);
+                                                    Meldung(this, MeldungsTye.MELDUNG, " Fehler beim Senden an " + client.ToString());
                                                     Meldung(this, MeldungsTye.STATUS, "Verbindungsfehler");
                                                 }
                                                 LinkLebt = false;
