@@ -2043,7 +2043,7 @@ namespace FIAStoCIL
 
         public event sendComandEventHandler sendComand;
 
-        public delegate void errorHandler(object sender, MeldungsTye Auftrag, string e);
+        public delegate void errorHandler(object sender, MeldungsTye Typ, string e);
 
         public event errorHandler Meldung;
 

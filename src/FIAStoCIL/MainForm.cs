@@ -97,16 +97,16 @@ namespace FIAStoCIL
             }
         }
 
-        private void cil_Meldung(object sender, CilVonNach.MeldungsTye Auftrag, string e)
+        private void cil_Meldung(object sender, CilVonNach.MeldungsTye Typ, string e)
         {
-            if (Auftrag == CilVonNach.MeldungsTye.STATUS) Status(e);
-            else Meldung(Auftrag.ToString() + " " + e);
+            if (Typ == CilVonNach.MeldungsTye.STATUS) Status(e);
+            else Meldung(Typ.ToString() + " " + e);
         }
 
-        private void fias_Meldung(object sender, Fias.Fias.MeldungsTye Auftrag, string e)
+        private void fias_Meldung(object sender, Fias.Fias.MeldungsTye Typ, string e)
         {
-            if (Auftrag == Fias.Fias.MeldungsTye.STATUS) Status(e);
-            else Meldung(Auftrag.ToString() + " " + e);
+            if (Typ == Fias.Fias.MeldungsTye.STATUS) Status(e);
+            else Meldung(Typ.ToString() + " " + e);
         }
 
         private void fias_ComandReceived(object sender, string e)

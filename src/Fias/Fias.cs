@@ -730,7 +730,7 @@ public class Fias {
         public event FiasComandReceivedEventHandler ComandReceived;
 
         public enum MeldungsTye { STATUS=0, MELDUNG=1, AUFTRAG=2, EMPFANG=3, LINK=4 }; 
-        public delegate void FiaserrorHandler(object sender, MeldungsTye Auftrag, string e);
+        public delegate void FiaserrorHandler(object sender, MeldungsTye Typ, string e);
         public event  FiaserrorHandler Meldung;
 
         #endregion
