@@ -79,7 +79,7 @@ namespace FIAStoCIL
             double betrag = 0;
             int eCount = 0;
             int dauer = 0;
-            string sLine = "";
+            string sPosting = "";
             string myType = part[0];
             int index;
             string sPara;
@@ -96,14 +96,14 @@ namespace FIAStoCIL
                     {
                         // The answer state is mapped to the one-digit CIL state. OK gives 0, NR
                         // gives 2 and any other value gives 1.
-                        string tmp = "0";
+                        string cilStatus = "0";
                         string Status = getParameter(part, "AS");
                         if (Status == "OK")
-                            tmp = "0";
+                            cilStatus = "0";
                         else if (Status == "NR")
-                            tmp = "2";
+                            cilStatus = "2";
                         else
-                            tmp = "1";
+                            cilStatus = "1";
                         // The TI value is cut to its first four characters, HHmm out of HHmmss. A
                         // missing TI comes back as "", and Substring then throws, because this
                         // case has no try.
@@ -115,7 +115,7 @@ namespace FIAStoCIL
                         LfNr++;
                         LfNr %= 999;
                         return String.Format("{0,2:00} {1,3:000} {2,-6} {3,-4} {4,-4} {5,62} {6,4} {7,1} ",
-                            41, LfNr, myDatetime.ToString("yyMMdd"), myDatetime.ToString("HHmm"), nst, " ", zeit, tmp);
+                            41, LfNr, myDatetime.ToString("yyMMdd"), myDatetime.ToString("HHmm"), nst, " ", zeit, cilStatus);
                     }
                 case "WR":
                     {
@@ -368,11 +368,11 @@ namespace FIAStoCIL
                                             {
                                                 try
                                                 {
-                                                    sLine = getParameter(part, "P#");
+                                                    sPosting = getParameter(part, "P#");
                                                 }
                                                 catch
                                                 {
-                                                    sLine = "0"; 
+                                                    sPosting = "0"; 
                                                 }
                                                 break;
                                             }
@@ -476,7 +476,7 @@ namespace FIAStoCIL
                                     // Every posting that produces a line is confirmed to the
                                     // exchange with a PA record carrying the room and the posting
                                     // sequence from P#.
-                                    PaAnTelAnl(nst, sLine);
+                                    PaAnTelAnl(nst, sPosting);
 
                                     return String.Format(RESPONSE, 0, LfNr, nst, datum.Substring(0, 2), datum.Substring(2, 2),
                                         datum.Substring(4, 2), zeit.Substring(0, 2), zeit.Substring(2, 2), betrag, rfnr, D_S, D_M, D_s);
@@ -496,7 +496,7 @@ namespace FIAStoCIL
                                                 const string RESPONSE = "{0,2:00} {1,3:000} {2,-6} {3,-4} {4,-4} {5,5:00000} {6,4:0000} {7,20} a {8,26: } ";
                                                 LfNr++;
                                                 LfNr %= 999;
-                                                PaAnTelAnl(nst, sLine);
+                                                PaAnTelAnl(nst, sPosting);
                                                 return String.Format(RESPONSE, 0, LfNr, datum, zeit, nst, dauer, eCount, rfnr, " ");
                                             }
                                         case CilType.CIL2:
@@ -511,7 +511,7 @@ namespace FIAStoCIL
                                                 const string RESPONSE1 = "{0,2:00} {1,3:000} {2,-6} {3,-4} {4,-4} {5,5:00000} {6,4:0000} 0    {7,-20} a                      0000 a {8,11:#######0.00} E 701  0    {9,-20} \r \n";
                                                 LfNr++;
                                                 LfNr %= 999;
-                                                PaAnTelAnl(nst, sLine);
+                                                PaAnTelAnl(nst, sPosting);
                                                 return String.Format(RESPONSE1, 0, LfNr, datum, zeit, nst, dauer, eCount, rfnr, betrag, rfnr);
                                             }
                                         case CilType.CIL3:
@@ -526,7 +526,7 @@ namespace FIAStoCIL
                                                 const string RESPONSE2 = "{0,2:00} {1,3:000} {2,-6} {3,-4} {4,-4} {5,5:00000} {6,4:0000} 0    {7,-24} a {8,27: } {9,11:#######0.00} E 701 {10,52: }\r\n";
                                                 LfNr++;
                                                 LfNr %= 999;
-                                                PaAnTelAnl(nst, sLine);
+                                                PaAnTelAnl(nst, sPosting);
 
                                                 return String.Format(RESPONSE2, 0, LfNr, datum, zeit, nst, dauer, eCount, rfnr, " ", betrag, " ");
                                             }
@@ -1151,7 +1151,7 @@ namespace FIAStoCIL
                                     if (MainForm.Conf.Kunde.ToUpper() == "API")
                                     {
                                         string alles;
-                                        DateTime hier;
+                                        DateTime weckdatum;
                                         int jetztmin;
                                         int nachtmin;
 
@@ -1160,13 +1160,13 @@ namespace FIAStoCIL
                                         // with tomorrow's date.
                                         jetztmin = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
                                         nachtmin = System.Convert.ToInt32(vomHotel.Substring(87, 2)) * 60 + System.Convert.ToInt32(vomHotel.Substring(89, 2));
-                                        hier = System.DateTime.Now;
+                                        weckdatum = System.DateTime.Now;
                                         if (nachtmin < jetztmin)
                                         {
-                                            hier = hier.AddDays(1);
+                                            weckdatum = weckdatum.AddDays(1);
                                         }
 
-                                        alles = ClassUMC.setzeWeckruf("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, hier.ToString("yyyyMMdd"), zeit, "1");
+                                        alles = ClassUMC.setzeWeckruf("https://" + MainForm.Conf.FIAS_ADRESS + @":8089/api", MainForm.Conf.Login, MainForm.Conf.Passwort, nst, weckdatum.ToString("yyyyMMdd"), zeit, "1");
                                         Meldung(this, MeldungsTye.AUFTRAG, "Weckruf Nst " + nst + " um " + zeit + " " + alles);
                                     }
                                     else
