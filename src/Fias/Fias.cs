@@ -313,8 +313,8 @@ public class Fias {
                                     }
                                     else
                                     {
-                                        byte[] this_byte = System.Text.Encoding.ASCII.GetBytes("\u0002" + Sendeliste[0] + "\u0003");
-                                        if (socket.SendBytes(this_byte))
+                                        byte[] sendeBytes = System.Text.Encoding.ASCII.GetBytes("\u0002" + Sendeliste[0] + "\u0003");
+                                        if (socket.SendBytes(sendeBytes))
                                         {
                                             Meldung(this, MeldungsTye.AUFTRAG, Sendeliste[0]);
                                             lock (Sendeliste) Sendeliste.RemoveAt(0);
@@ -451,27 +451,27 @@ public class Fias {
 
                                     if (Sendeliste.Count > 0 || LinkSendeliste.Count > 0)
                                     {
-                                        byte[] this_byte;
+                                        byte[] sendeBytes;
                                         if (LinkSendeliste.Count > 0)
                                         {
                                             // A byte plus a string concatenates the byte's decimal
                                             // text, so STX becomes "2" and ETX becomes "3", one
                                             // character each. The frame bytes are corrected just
                                             // below.
-                                            this_byte = System.Text.Encoding.ASCII.GetBytes(STX + LinkSendeliste[0] + ETX);
+                                            sendeBytes = System.Text.Encoding.ASCII.GetBytes(STX + LinkSendeliste[0] + ETX);
                                         }
                                         else
                                         {
-                                            this_byte = System.Text.Encoding.ASCII.GetBytes(STX + Sendeliste[0] + ETX);
+                                            sendeBytes = System.Text.Encoding.ASCII.GetBytes(STX + Sendeliste[0] + ETX);
                                         }
                                         // This overwrites the "2" and "3" characters from the
                                         // concatenation with the real STX and ETX bytes. For
                                         // example, "LA|" goes out as 02 'L' 'A' '|' 03.
-                                        this_byte[0] = STX;
-                                        this_byte[this_byte.Length - 1] = ETX;
+                                        sendeBytes[0] = STX;
+                                        sendeBytes[sendeBytes.Length - 1] = ETX;
                                         try
                                         {
-                                            stream.Write(this_byte, 0, this_byte.Length);
+                                            stream.Write(sendeBytes, 0, sendeBytes.Length);
                                             if (LinkSendeliste.Count > 0)
                                             {
                                                 if (Meldung != null) Meldung(this, MeldungsTye.LINK, " > " + LinkSendeliste[0]);
